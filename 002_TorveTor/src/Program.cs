@@ -1,0 +1,13 @@
+using ZalleVia.Models;
+
+/// <summary>
+/// Entry class holds no state; all work goes to TorveTorApp.
+/// </summary>
+class Program
+{
+    static void Run(string[] args)
+    {
+        // Command-line args are never passed on to the app.
+        new TorveTor.TorveTorApp().Execute();
+    }
+}
