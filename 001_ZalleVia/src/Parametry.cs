@@ -209,7 +209,7 @@ namespace ZalleVia {
             try {
                 // With no caller transaction, a read-only one is opened here and must be committed
                 // and disposed below.
-                var trans = t ?? _db.StartTransaction(modifies: false);
+                var trans = t ?? _db.StartTransaction(readOnly: true);
                 try {
                     // Kind 0 is stored in WARTINTEGER and becomes true only when the text is
                     // exactly "1"; any other value, including null, gives false, so a missing row

@@ -1,11 +1,10 @@
-using ZalleVia.Models;
 
 /// <summary>
 /// Entry class holds no state; all work goes to TorveTorApp.
 /// </summary>
 class Program
 {
-    static void Run(string[] args)
+    static void Main(string[] args)
     {
         // Command-line args are never passed on to the app.
         new TorveTor.TorveTorApp().Execute();

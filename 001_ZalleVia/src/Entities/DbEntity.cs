@@ -10,7 +10,7 @@ namespace ZalleVia.Entities {
     /// </summary>
     public abstract class DbEntity {
 
-        public abstract string SelectSQL(params (string nazwa, object wartosc)[] p);
+        public abstract string SelectSQL(params (string parName, object value)[] p);
         public abstract int TableId { get; }
 
         public string TableName => Consts.Tables.GetTableName(TableId);

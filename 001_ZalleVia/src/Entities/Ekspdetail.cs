@@ -64,7 +64,7 @@ namespace ZalleVia.Entities {
         /// ZAMHEAD, 42 TOWARY, 4 FAKHEAD. Every table is LEFT JOINed on IDREKORDU, so only the CASE
         /// branch keeps the wrong matches out; another table id yields NULL in every CASE column.
         /// </summary>
-        public override string SelectSQL(params (string nazwa, object wartosc)[] p) {
+        public override string SelectSQL(params (string parName, object value)[] p) {
             // The IMPEKSP subqueries add IDSYSTEMOUT and WERSJAZRODLA filters only when those
             // parameters are passed, and take the earliest IDIMPEKSP. Given IDEKSPHEAD, only rows
             // of that batch with STATUS 0 are listed; without it every batch is returned.

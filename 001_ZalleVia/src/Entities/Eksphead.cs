@@ -38,7 +38,7 @@ namespace ZalleVia.Entities {
         /// timestamps is in days. Passing IDEKSPKONF limits the list to that configuration's
         /// batches with STATUS 0.
         /// </summary>
-        public override string SelectSQL(params (string nazwa, object wartosc)[] p) {
+        public override string SelectSQL(params (string parName, object value)[] p) {
             return @$"
 SELECT
     EH.ID, 

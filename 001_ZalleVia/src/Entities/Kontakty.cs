@@ -148,7 +148,7 @@ namespace ZalleVia.Entities
         /// applied only when passed. The commented-out columns have no matching properties, so
         /// re-enabling one needs a property as well.
         /// </summary>
-        public override string SelectSQL( params (string pKey, object Value)[] p) => $@"
+        public override string SelectSQL( params (string parName, object value)[] p) => $@"
 SELECT 
 ID,
 STANOWISKO,

@@ -120,7 +120,7 @@ namespace ZalleVia.Entities
         /// Kontakty.Kontrahent still resolve after deletion. Without an ID, only rows with USUNIETY
         /// = 0 are returned.
         /// </summary>
-        public override string SelectSQL( params (string pKey, object Value)[] p) => $@"
+        public override string SelectSQL( params (string parName, object value)[] p) => $@"
 SELECT 
 ID,
 SKROTNAZWY,

@@ -1,4 +1,4 @@
-using ZalleVia.Consts;
+using static ZalleVia.Consts;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq.Expressions;

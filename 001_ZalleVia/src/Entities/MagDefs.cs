@@ -128,7 +128,7 @@ namespace ZalleVia.Entities
         /// product, while every other query returns only rows with USUNIETY = 0. The parameter is
         /// matched under the name "Id"; "Skrotnazwy" adds a second filter on top of either branch.
         /// </summary>
-        public override string SelectSQL(params (string name, object value)[] p)
+        public override string SelectSQL(params (string parName, object value)[] p)
         {
             // WHERE 0 = 0 lets each optional clause start with AND whether or not an earlier one
             // was added.
@@ -297,7 +297,7 @@ WHERE 0 = 0
         /// USUNIETY = 0 is applied even to a lookup by ID, so a deleted link is never returned.
         /// Results come in ID order, which gives the linked products a stable order.
         /// </summary>
-        public override string SelectSQL(params (string name, object value)[] p)
+        public override string SelectSQL(params (string parName, object value)[] p)
         {
             return $@"
 SELECT 
@@ -355,7 +355,7 @@ ORDER BY ID
         /// Currencies have no deleted filter. Without ID every row is returned, archived ones (ARC)
         /// included.
         /// </summary>
-        public override string SelectSQL(params (string name, object value)[] p)
+        public override string SelectSQL(params (string parName, object value)[] p)
         {
             return $@"
 
@@ -455,7 +455,7 @@ WHERE 0=0
         /// IDWARIANTU (COALESCE counts null as -1). With neither Id nor IDHEAD, active lines from
         /// all orders are returned. Lines are ordered by LP to keep their sequence on the document.
         /// </summary>
-        public override string SelectSQL(params (string name, object value)[] p)
+        public override string SelectSQL(params (string parName, object value)[] p)
         {
             return $@"
 SELECT 

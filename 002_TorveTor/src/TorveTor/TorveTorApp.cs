@@ -182,7 +182,7 @@ namespace TorveTor
                     lp_SMS++;
 
                     // Wysyłanie zapytania o stan wysłanych wiadomości do bramki SMS
-                    var c = await smsService.GetLatestDeliveryReportAsync(corDZ.Id);
+                    (int? status, int? recipient_phone_number, int? external_id, int? http_status_code, string? tracking_id) c = await smsService.GetLatestDeliveryReportAsync(corDZ.Id);
 
                     // Each entry gets its own transaction, so one failed report does not undo the
                     // others already committed.
@@ -503,7 +503,7 @@ namespace TorveTor
                         var text = Encoding.UTF8.GetString(encodedBytes);
 
                         // Wywołanie metody do wysyłania SMS w klasie TorveTorService
-                        var smsResult = await smsService.SendSmsAsync(BRAMKASMS_NUMER, corDz.Adresat.Telefonkomorkowy, text, corDz.Id);
+                        (int? status, int? tracking_id) smsResult = await smsService.SendSmsAsync(BRAMKASMS_NUMER, corDz.Adresat.Telefonkomorkowy, text, corDz.Id);
 
                         // Rozpocznij transakcję
                         using var t = DB.StartTransaction(false);
@@ -1057,7 +1057,7 @@ namespace TorveTor
                 // Szybki test dostępu do internetu
                  using (var ping = new Ping())
                  {
-                     var reply = ping.Send("8.8.8.8", 2000); // Google DNS, 2s timeout
+                     var reply = ping.Send(Utils.Env.WartoscPrzelacznika("ping", "8.8.8.8"), 2000); // adres z przełącznika -ping, domyślnie Google DNS, 2s timeout
                      return reply.Status == IPStatus.Success;
                  }
             }

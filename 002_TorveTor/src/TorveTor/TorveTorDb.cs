@@ -1,7 +1,5 @@
 using ZalleVia;
-using ZalleVia.DAO;
 using ZalleVia.Entities;
-using ZalleVia.Entities.BusinessException;
 using System.Collections.Generic;
 using System.Data;
 
