@@ -135,7 +135,6 @@ IResult Blad(string tekst) =>
         new XElement(env + "Code", new XElement(env + "Value", "env:Sender")),
         new XElement(env + "Reason", new XElement(env + "Text", new XAttribute(XNamespace.Xml + "lang", "en"), tekst))));
 
-
 static bool PoprawnyNumer(string numer) => Regex.IsMatch(Regex.Replace(numer, "[ -]", ""), @"^\+?\d{9,15}$");
 
 static string Miedzynarodowy(string numer)
