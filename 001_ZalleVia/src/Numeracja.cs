@@ -26,9 +26,10 @@ namespace ZalleVia
             _db.ExecuteNonQuery(@"
 UPDATE OR INSERT INTO NUMERACJA (IDTABELI, LP)
 VALUES (@IDTABELI, COALESCE((SELECT N.LP FROM NUMERACJA N WHERE N.IDTABELI = @IDTABELI), 0) + 1)
-MATCHING (IDTABELI)", t, _db.P("IDTABELI", aIdTabeli));
+MATCHING (IDTABELI)
+RETURNING LP", t, out var wynik, _db.P("IDTABELI", aIdTabeli), _db.PO("LP"));
 
-            int lp = _db.GetScalar<int>("SELECT LP FROM NUMERACJA WHERE IDTABELI = @IDTABELI", t, 0, _db.P("IDTABELI", aIdTabeli));
+            int lp = (int)wynik["LP"];
             DateTime dzis = DateTime.Today;
 
             return _p.GetValue(t, Parametry.DefinicjeParametrow.C_KNF_NUMERACJA_KORESPONDENCJI).ToString()
