@@ -1,4 +1,3 @@
-using System.Text;
 using ZalleVia;
 using ZalleVia.Interfaces;
 
@@ -38,9 +37,6 @@ namespace MilaFenConsole
 
         public void Execute()
         {
-            // Strony kodowe (CP1250) dla Encoding.GetEncoding i połączenia WIN1250
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-
             L = new ConsoleLogger();
             GDB = OnCreateDb();
             GDB.L = L;

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.Common;
+using System.Text;
 using FirebirdSql.Data.FirebirdClient;
 using ZalleVia.DB;
 
@@ -19,6 +20,14 @@ namespace ZalleVia
     /// </summary>
     public class MilaFenDb : Db
     {
+        /// <summary>
+        /// Strony kodowe (CP1250) dla połączenia WIN1250 i Encoding.GetEncoding.
+        /// </summary>
+        static MilaFenDb()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public override DbProviderFactory Factory()
         {
             return FirebirdClientFactory.Instance;

@@ -28,7 +28,7 @@ public sealed class Baza : IDisposable
         INSERT INTO KONTRAHENT (ID, SKROTNAZWY, IDMIASTO, IDMANAGERA, TERMINPLATNOSCI, STATUS) VALUES (1, 'FIRMA A', 1, 1, -1, 0);
         INSERT INTO KONTRAHENT (ID, SKROTNAZWY, IDCENTRALI, TERMINPLATNOSCI, USUNIETY) VALUES (2, 'FIRMA B', 1, 30, 1);
         INSERT INTO KONTAKTY (ID, KONTAKT, IDKONTRAHENTA, IDMIASTO, PROSTYTELEFONKOMORKOWY) VALUES (1, 'Adam', 1, 2, '601234567');
-        INSERT INTO KONTAKTY (ID, KONTAKT, IDKONTRAHENTA) VALUES (2, 'Ewa', -1);
+        INSERT INTO KONTAKTY (ID, KONTAKT, IDKONTRAHENTA, IDOPERATORA) VALUES (2, 'Ewa', -1, 2);
         INSERT INTO KONTAKTY (ID, KONTAKT, IDKONTRAHENTA, USUNIETY) VALUES (3, 'Usuniety', 1, 1);
         INSERT INTO IMPEKSP (IDIMPEKSP, IDTABELI, IDLICZ, IDSYSTEMOUT, WERSJAZRODLA, IDOUT, NUMERDOK) VALUES (1, 25, 1, 2, 5, '17', 'K17');
         INSERT INTO IMPEKSP (IDIMPEKSP, IDTABELI, IDLICZ, IDSYSTEMOUT, WERSJAZRODLA, IDOUT) VALUES (2, 42, 1, 2, 5, '42');
@@ -184,6 +184,7 @@ public class BazaTests : IClassFixture<Baza>
 
         // Klucz 0 lub ujemny nie wczytuje niczego; głębokość 0 nie wczytuje powiązań
         Assert.Null(db.GetDbEntity<Kontakty>(2, 2).Kontrahent);
+        Assert.Equal("Kowalski", db.GetDbEntity<Kontakty>(2, 1).Operator.Nazwisko);
         Assert.Null(db.GetDbEntity<Kontakty>(1).Kontrahent);
 
         var zam = db.GetDbEntity<Zamhead>(1, 2);

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Text.RegularExpressions;
 using FirebirdSql.Data.FirebirdClient;
 using ZalleVia;
@@ -30,11 +29,6 @@ public static class Srodowisko
     public static string HasloSysdba =>
         Environment.GetEnvironmentVariable("ISC_PASSWORD")
         ?? Regex.Match(File.ReadAllText("/etc/firebird/3.0/SYSDBA.password"), "ISC_PASSWORD=\"?([^\"\\n]*)").Groups[1].Value;
-
-    static Srodowisko()
-    {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-    }
 
     /// <summary>
     /// Uruchamia proces i czeka na jego koniec; zwraca kod wyjścia i całe wyjście.

@@ -228,7 +228,7 @@ ORDER BY ID
         [DynamicParam(nameof(Idkontrahenta), "ID")]
 		public Kontrahent Kontrahent { get; set; }
 		[DynamicParam(nameof(Idoperatora), "ID")]
-		public Kontrahent Operator { get; set; }
+		public Operator Operator { get; set; }
 		[DynamicParam(nameof(Idmiasto), "ID")]
 		public Slownik Miasto { get; set; }
 		[DynamicParam(nameof(Idwojewodztwo), "ID")]
