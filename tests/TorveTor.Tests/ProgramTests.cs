@@ -218,7 +218,7 @@ WHERE KD.IDTYPU = 1 ORDER BY KD.EXXID", out DataTable odebrane));
         p.Sms(wToku, 1, "x", przetworzony: 4);
         p.Sms(p.Naglowek(DateTime.Now), 4, "Zły numer");
 
-        using var zdarzenie = new FbRemoteEvent(new FbConnectionStringBuilder { DataSource = "localhost", Database = p.Baza, UserID = "SYSDBA", Password = Srodowisko.HasloSysdba }.ToString());
+        using var zdarzenie = new FbRemoteEvent(p.Db.GetConnectionString());
         var odebrane = new TaskCompletionSource<int>();
         zdarzenie.RemoteEventCounts += (_, e) => odebrane.TrySetResult(e.Counts);
         zdarzenie.Open();
