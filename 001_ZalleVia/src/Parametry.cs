@@ -5,7 +5,7 @@ namespace ZalleVia {
 
     /// <summary>
     /// Holds the known configuration settings and reads their values from the PARAMETRY table,
-    /// caching each value by setting name for the life of the instance.
+    /// caching each value by setting name, operator and replica copy for the life of the instance.
     /// </summary>
     public class Parametry {
         // ----------------------------------------------------------
@@ -172,10 +172,10 @@ namespace ZalleVia {
 
         private readonly MilaFenDb _db;
         /// <summary>
-        /// Keyed by name only, so the first operator and replica copy asked for decide the value
-        /// every later caller gets for that name.
+        /// Keyed by name, operator and replica copy, so each caller gets the value of its own
+        /// setting.
         /// </summary>
-        private readonly Dictionary<string, object> _cache = new();
+        private readonly Dictionary<(string, int?, int?), object> _cache = new();
 
         public Parametry(MilaFenDb db) {
             _db = db ?? throw new ArgumentNullException(nameof(db));
@@ -197,7 +197,7 @@ namespace ZalleVia {
                 throw new ArgumentException("Nazwa parametru nie może być pusta", nameof(aNazwa));
 
             // Sprawdź cache
-            if (_cache.TryGetValue(aNazwa, out object? cached))
+            if (_cache.TryGetValue((aNazwa, aIdOperatora, aIdRepKopie), out object? cached))
                 return cached;
 
             // Definicja parametru
@@ -215,27 +215,27 @@ namespace ZalleVia {
                     // exactly "1"; any other value, including null, gives false, so a missing row
                     // never falls back to the default.
                     if (definicja.rodzaj == 0)
-                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", trans, null,
+                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME, IDOPERATORA DESC, IDREPKOPIE DESC", trans, null,
                             _db.P("NAZWA", '%' + definicja.nazwa),
                             _db.P("IDOPERATORA", aIdOperatora ?? -1),
                             _db.P("IDREPKOPIE", aIdRepKopie ?? -1)) == "1";
                     else if (definicja.rodzaj == 0 || definicja.rodzaj == 1)
-                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", trans, null,
+                        result = _db.GetScalar<int?>("SELECT FIRST 1 WARTINTEGER FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME, IDOPERATORA DESC, IDREPKOPIE DESC", trans, null,
                             _db.P("NAZWA", '%' + definicja.nazwa),
                             _db.P("IDOPERATORA", aIdOperatora ?? -1),
                             _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else if (definicja.rodzaj == 2)
-                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTFLOAT FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", trans, null,
+                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTFLOAT FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME, IDOPERATORA DESC, IDREPKOPIE DESC", trans, null,
                             _db.P("NAZWA", '%' + definicja.nazwa),
                             _db.P("IDOPERATORA", aIdOperatora ?? -1),
                             _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else if (definicja.rodzaj == 3)
-                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", trans, null,
+                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME, IDOPERATORA DESC, IDREPKOPIE DESC", trans, null,
                             _db.P("NAZWA", '%' + definicja.nazwa),
                             _db.P("IDOPERATORA", aIdOperatora ?? -1),
                             _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
                     else if (definicja.rodzaj == 4)
-                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTBLOBSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME ", trans, null,
+                        result = _db.GetScalar<string>("SELECT FIRST 1 WARTBLOBSTRING FROM PARAMETRY WHERE NAME LIKE @NAZWA AND (IDOPERATORA = @IDOPERATORA OR IDOPERATORA = -1) AND (IDREPKOPIE = @IDREPKOPIE OR IDREPKOPIE = -1) ORDER BY NAME, IDOPERATORA DESC, IDREPKOPIE DESC", trans, null,
                             _db.P("NAZWA", '%' + definicja.nazwa),
                             _db.P("IDOPERATORA", aIdOperatora ?? -1),
                             _db.P("IDREPKOPIE", aIdRepKopie ?? -1));
@@ -260,7 +260,7 @@ namespace ZalleVia {
             }
 
             // Zapisz w cache
-            _cache[aNazwa] = result!;
+            _cache[(aNazwa, aIdOperatora, aIdRepKopie)] = result!;
 
             return result!;
         }

@@ -634,6 +634,12 @@ public static class Utils
 
                     if (processLocal.Start())
                     {
+                        // Start the asynchronous read of the output streams before the input is
+                        // written, so a child that writes while it reads cannot fill its output
+                        // pipe and block the write.
+                        processLocal.BeginOutputReadLine();
+                        processLocal.BeginErrorReadLine();
+
                         if (!string.IsNullOrEmpty(input))
                         {
                             try
@@ -648,15 +654,18 @@ public static class Utils
                             catch (Exception ex)
                             {
                                 error = ex.Message;
-                                // On a write failure the method returns -1 at once without waiting
-                                // or killing the process.
+                                // On a write failure the process is killed and waited for, then
+                                // the method returns -1.
+                                try
+                                {
+                                    processLocal.Kill();
+                                }
+                                catch { }
+                                processLocal.WaitForExit();
                                 return wynik;
                             }
 
                         }
-                        // Start the asynchronous read of the output streams.
-                        processLocal.BeginOutputReadLine();
-                        processLocal.BeginErrorReadLine();
 
                         // Each wait may use the full timeout, so the total wait can reach three
                         // times the value; the null-data signals confirm both streams are fully

@@ -44,6 +44,7 @@ public sealed class Baza : IDisposable
         INSERT INTO ZAMDETAIL (ID, IDHEAD, LP, IDTOWARU, IDWARIANTU) VALUES (2, 1, 2, 2, 5);
         INSERT INTO FAKHEAD (ID, NUMER_STR, IDKONTRAHENTA) VALUES (1, 'FV/1', 1);
         INSERT INTO FAKHEAD (ID, NUMER_STR, USUNIETY) VALUES (2, 'FV/2', 1);
+        INSERT INTO FAKHEAD (ID, NUMER_STR, USUNIETY) VALUES (0, 'FV/0', 1);
         INSERT INTO KORESPONDENCJA (ID, IDTYPAKCJI, STATUS, TEMAT) VALUES (1, 5, 2, 'SMS');
         INSERT INTO KORESPONDENCJA (ID, IDTYPAKCJI, STATUS, ARC) VALUES (2, 1, 1, 1);
         INSERT INTO KORESPONDENCJADZIENNIK (ID, IDKORESPONDENCJI, IDADRESATA, IDKONTRAHENTA, IDOPERATORA, IDTYPU, PRZETWORZONY, UWAGI) VALUES (1, 1, 1, 1, 1, 0, 4, 'Zażółć gęślą jaźń');
@@ -57,6 +58,7 @@ public sealed class Baza : IDisposable
         INSERT INTO KONFIMPORT (IDKONFIMPORT, OKRESANALIZY, INFOBLOB) VALUES (1, 1, 'C_CENY_IMPORT_A=3');
         INSERT INTO PARAMETRY (NAME, WARTINTEGER) VALUES ('C_KNF_GONETUPDATE_APLIKACJA', 1);
         INSERT INTO PARAMETRY (NAME, WARTINTEGER) VALUES ('C_KNF_KORESPONDENCJA_SMS_LIMIT', 50);
+        INSERT INTO PARAMETRY (NAME, WARTINTEGER) VALUES ('C_KNF_KORESPONDENCJA_SMS_PRZERWA', 600);
         INSERT INTO PARAMETRY (NAME, IDOPERATORA, WARTINTEGER) VALUES ('C_KNF_KORESPONDENCJA_SMS_PRZERWA', 2, 700);
         INSERT INTO PARAMETRY (NAME, WARTSTRING) VALUES ('C_KNF_KORESPONDENCJA_SMS_ADRES', 'bramka.pl');
         INSERT INTO PARAMETRY (NAME, WARTSTRING) VALUES ('C_KNF_REPLIKACJA_SUFIKS_BAZY', '/B');
@@ -197,6 +199,8 @@ public class BazaTests : IClassFixture<Baza>
         Assert.Equal("T2", towar.TowaryPowiazane.Single().Towar.Skrotnazwy);
         Assert.Equal([42], towar.Idout(2, 5));
         Assert.Equal(4, db.GetDbEntity<Fakhead>(1, 1).IdOut(2, 6));
+        // Id 0: bez klucza nie ma powiązań, choć StaticParam IDTABELI = 4 by je zawęził
+        Assert.Null(db.GetDbEntity<Fakhead>(0, 1).Impeksp);
         Assert.Equal(2, db.GetDbEntity<Korespondencja>(1, 1).KorespondencjaDziennik.Length);
         Assert.Equal("Adam", db.GetDbEntity<KorespondencjaDziennik>(1, 1).Adresat.Kontakt);
     }
@@ -256,17 +260,18 @@ public class BazaTests : IClassFixture<Baza>
         var p = new Parametry(db);
         Assert.Equal(true, p.GetValue(null, "C_KNF_GONETUPDATE_APLIKACJA"));
         Assert.Equal(false, p.GetValue(null, "C_KNF_GONETUPDATE_BAZA"));
-        Assert.Equal("50", p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_LIMIT"));
+        Assert.Equal(50, p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_LIMIT"));
         Assert.Equal("bramka.pl", p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_ADRES"));
         Assert.Equal(1000, p.GetValue(null, "C_KNF_ZDJECIA_WYMIAR_MAX"));
-        Assert.Equal(500, p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_PRZERWA", 1));
-        Assert.Equal("700", new Parametry(db).GetValue(null, "C_KNF_KORESPONDENCJA_SMS_PRZERWA", 2));
+        // Wiersz operatora ma pierwszeństwo przed wspólnym, a pamięć rozróżnia operatorów
+        Assert.Equal(600, p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_PRZERWA", 1));
+        Assert.Equal(700, p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_PRZERWA", 2));
         Assert.Throws<KeyNotFoundException>(() => p.GetValue(null, "C_NIE_MA"));
 
         db.ExecuteNonQuery("UPDATE PARAMETRY SET WARTINTEGER = 60 WHERE NAME = 'C_KNF_KORESPONDENCJA_SMS_LIMIT'");
-        Assert.Equal("50", p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_LIMIT"));
+        Assert.Equal(50, p.GetValue(null, "C_KNF_KORESPONDENCJA_SMS_LIMIT"));
         using var t = db.StartTransaction();
-        Assert.Equal("60", new Parametry(db).GetValue(t, "C_KNF_KORESPONDENCJA_SMS_LIMIT"));
+        Assert.Equal(60, new Parametry(db).GetValue(t, "C_KNF_KORESPONDENCJA_SMS_LIMIT"));
         t.Commit();
     }
 

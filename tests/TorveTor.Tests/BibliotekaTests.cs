@@ -120,6 +120,11 @@ public class BibliotekaTests
 
         Assert.Equal(0, Utils.Env.RunConsoleApp("/bin/cat", "", "Zażółć", out string wyjscie, out string blad));
         Assert.Equal(("Zażółć" + Environment.NewLine, ""), (wyjscie, blad));
+        // Wejście większe niż bufor potoku, gdy program pisze w trakcie czytania
+        string duze = string.Join("\n", Enumerable.Repeat(new string('x', 99), 10000)) + "\n";
+        var duzy = Task.Run(() => (Utils.Env.RunConsoleApp("/bin/cat", "", duze, out string w, out _, 10000), w));
+        Assert.True(duzy.Wait(30000), "RunConsoleApp zawisł przy dużym wejściu");
+        Assert.Equal((0, duze.Length), (duzy.Result.Item1, duzy.Result.w.Length));
 
         Assert.Equal(-1, Utils.Env.RunConsoleApp("/nie/ma/programu", "", "", out _, out blad));
         Assert.StartsWith("Nie można odnaleźć pliku", blad);

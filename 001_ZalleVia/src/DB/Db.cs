@@ -61,11 +61,11 @@ namespace ZalleVia.DB
                 this.L?.Error($"Błąd tworzenia połączenia {this.Factory()}: {e.Message}!");
                 return false;
             }
-            // The connection string is set outside the first try, so the failure to connect is
-            // logged with DbName below.
-            connection.ConnectionString = s;
+            // A connection string the provider rejects is logged with DbName below, like a failure
+            // to connect.
             try
             {
+                connection.ConnectionString = s;
                 connection.Open();
                 this.AfterConnect();
                 return true;
@@ -1266,9 +1266,9 @@ namespace ZalleVia.DB
 
                     if (pi != null)
                     {
-                        // An int key of zero or less is taken to mean "no linked record" and is
-                        // left out, so that property gets no parameter and is skipped by the
-                        // caller.
+                        // An int key of zero or less is taken to mean "no linked record", so no
+                        // parameter is returned, not even a static one, and the caller skips that
+                        // property.
                         if (pi.PropertyType == typeof(int))
                         {
                             int i = ((int)(pi.GetValue(o))).As<int>();
@@ -1276,6 +1276,10 @@ namespace ZalleVia.DB
                             if (i > 0)
                             {
                                 result.Add((att.ParamName, pi.GetValue(o)));
+                            }
+                            else
+                            {
+                                return [];
                             }
                         }
                         else
