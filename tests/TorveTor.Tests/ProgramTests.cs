@@ -1,5 +1,6 @@
 using System.Data;
 using System.Diagnostics;
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using FirebirdSql.Data.FirebirdClient;
@@ -70,6 +71,32 @@ public class ProgramTests
         wyjscie = p.Program();
         Assert.Contains("Logowanie do usługi SMS nie powiodło się. Błędne dane logowania", wyjscie);
         Assert.DoesNotContain("1. Sprawdzenie raportów", wyjscie);
+    }
+
+    [Fact]
+    public async Task Kazda_usluga_bramki_wysyla_ciasteczko_swojej_sesji()
+    {
+        int port = Srodowisko.WolnyPort();
+        using var serwer = new HttpListener();
+        serwer.Prefixes.Add($"http://127.0.0.1:{port}/");
+        serwer.Start();
+        var ciasteczka = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            for (int sesja = 1; ; sesja++)
+            {
+                var ctx = await serwer.GetContextAsync();
+                ciasteczka.Add(ctx.Request.Headers["Cookie"]);
+                ctx.Response.Close(Encoding.UTF8.GetBytes($"<Envelope xmlns='http://www.w3.org/2003/05/soap-envelope'><Body><loginResponse>s{sesja}</loginResponse></Body></Envelope>"), false);
+            }
+        });
+
+        var a = new TorveTorService($"http://127.0.0.1:{port}", "a", "1", "");
+        var b = new TorveTorService($"http://127.0.0.1:{port}", "b", "2", "");
+        Assert.Equal("s1", await a.LoginAsync());
+        Assert.Equal("s2", await b.LoginAsync());
+        await a.LogoutAsync("s1");
+        Assert.Equal([null, null, "sessionID=s1"], ciasteczka);
     }
 
     [Fact]

@@ -8,16 +8,17 @@ namespace TorveTor
     public class TorveTorService
     {
         private readonly string Endpoint;
-        private static readonly HttpClient Http;
+        private readonly HttpClient Http;
 
         private readonly string login;
         private readonly string pass;
         private readonly string srcNumber;
 
         /// <summary>
-        /// One HttpClient is shared by all instances so connections are reused.
+        /// Each instance has its own HttpClient, so its session cookie is never sent with another
+        /// instance's requests.
         /// </summary>
-        static TorveTorService()
+        private TorveTorService()
         {
             Http = new HttpClient(new HttpClientHandler
             {
@@ -26,7 +27,7 @@ namespace TorveTor
             });
 
         }
-        public TorveTorService(string Endpoint, string login, string pass, string srcNumber)
+        public TorveTorService(string Endpoint, string login, string pass, string srcNumber) : this()
         {
             // The service path is appended to the given endpoint, so a trailing slash on it yields
             // a double slash.
@@ -63,10 +64,14 @@ namespace TorveTor
                               .FirstOrDefault(e => e.Name.LocalName == "Text");
 
             // This exact fault text is the only failure mapped to a return value; any other fault
-            // falls through and can yield an empty session ID.
+            // is thrown with its text.
             if (textElement != null && textElement.Value == "Invalid username/password!")
             {
                 return "Invalid credentials";
+            }
+            if (textElement != null)
+            {
+                throw new Exception(textElement.Value);
             }
 
             // Only a childless loginResponse counts, so its text is the session ID; if none is
@@ -74,8 +79,8 @@ namespace TorveTor
             var respElement = xDoc.Descendants().FirstOrDefault(e => e.Name.LocalName == "loginResponse" && !e.HasElements);
             value = respElement?.Value ?? "";
             // The handler's CookieContainer is not touched here; the session is sent as a default
-            // Cookie header on the shared static client, so it applies to every instance and every
-            // later call until the next login replaces it. Removing first keeps only one Cookie
+            // Cookie header on this instance's client, so it applies to every later call of this
+            // instance until the next login replaces it. Removing first keeps only one Cookie
             // header.
             Http.DefaultRequestHeaders.Remove("Cookie");
             Http.DefaultRequestHeaders.Add("Cookie", "sessionID=" + value);
