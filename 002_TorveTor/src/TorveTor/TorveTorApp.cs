@@ -182,24 +182,24 @@ namespace TorveTor
                     lp_SMS++;
 
                     // Wysyłanie zapytania o stan wysłanych wiadomości do bramki SMS
-                    (int? status, int? recipient_phone_number, int? external_id, int? http_status_code, string? tracking_id) c = await smsService.GetLatestDeliveryReportAsync(corDZ.Id);
+                    var raport = await smsService.GetLatestDeliveryReportAsync(corDZ.Id);
 
                     // Each entry gets its own transaction, so one failed report does not undo the
                     // others already committed.
                     using var t = DB.StartTransaction(false);
 
                     // Obsługa błędów podczas odpytania o raport wysyłania SMSa
-                    if (c.status == -1 && c.recipient_phone_number == -1)
+                    if (raport.DeliveryReportId == -1 && raport.SmsId == -1)
                     {
                         L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - brak odpowiedzi od serwera lub brak SMS o wskazanym ID w usłudze (milafen://27/{corDZ.Id})");
                         CNT_WARNING_RAPORT_CHECK++;
                         // Wiadomość wewnętrzna
 
-                        if (c.http_status_code != 500)
+                        if (raport.DeliveryReportType != 500)
                         {
 
                             DB.DodajWiadomosc(t, 1, -1, corDZ.Idoperatora, $"Błąd podczas wysyłania wiadomości SMS z {cor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDZ.Adresat.Kontakt}",
-                            $"Brak odpowiedzi od serwera lub brak SMS o wskazanym ID zewnętrznym {corDZ.Id} w usłudze\n Błąd HTTP: {c.http_status_code}",
+                            $"Brak odpowiedzi od serwera lub brak SMS o wskazanym ID zewnętrznym {corDZ.Id} w usłudze\n Błąd HTTP: {raport.DeliveryReportType}",
                             DateTime.Now, 0, -1, corDZ.Id, 27);
                         }
 
@@ -211,18 +211,19 @@ namespace TorveTor
 
                     try
                     {
-                        // The switch is on http_status_code, not on status. Codes 4, 8, 32, 64,
-                        // 100 and 102 leave the entry in state 4 so it is polled again later.
-                        // Codes 1 and 103 with a tracking id mark it sent (2). Code 1 or 103
-                        // without a tracking id falls into default and is treated as an error (3).
-                        switch (c.http_status_code)
+                        // The switch is on the report type. Types 4, 8, 32, 64, 100 and 102
+                        // leave the entry in state 4 so it is polled again later. Types 1 and 103
+                        // with a creation date mark it sent (2), with that date as its send date.
+                        // Type 1 or 103 without a date falls into default and is treated as an
+                        // error (3).
+                        switch (raport.DeliveryReportType)
                         {
                             // Wiadomość dostarczona
-                            case 1 when !string.IsNullOrEmpty(c.tracking_id):
+                            case 1 when !string.IsNullOrEmpty(raport.CreatedAt):
                                 L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - dostarczono pomyślnie milafen://27/{corDZ.Id} ");
 
                                 // Oznaczanie jako przetworzonej
-                                DB.UaktualnijKorespondencjaDziennikWyslano(t, corDZ.Id, 2, c.tracking_id);
+                                DB.UaktualnijKorespondencjaDziennikWyslano(t, corDZ.Id, 2, raport.CreatedAt);
 
 
                                 // Archiwizacja
@@ -283,7 +284,7 @@ namespace TorveTor
 
                             // Wiadomość odrzucona przez bramkę SMS
                             case 101:
-                                L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - wiadomość odrzucona przez bramkę sms {c.http_status_code} milafen://27/{corDZ.Id}");
+                                L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - wiadomość odrzucona przez bramkę sms {raport.DeliveryReportType} milafen://27/{corDZ.Id}");
 
                                 CNT_ERROR_RAPORT_CHECK++;
                                 // Oznaczanie jako przetworzonej
@@ -297,15 +298,15 @@ namespace TorveTor
 
                             // Wiadomość oczekująca na wysłanie przez bramkę
                             case 102:
-                                L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - wiadomość oczekuje na wysłanie do bramki SMS {c.http_status_code} milafen://27/{corDZ.Id}");
+                                L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - wiadomość oczekuje na wysłanie do bramki SMS {raport.DeliveryReportType} milafen://27/{corDZ.Id}");
                                 break;
 
                             // Wiadomość przyjęta do kampanii (info: zostanie wysłana)
-                            case 103 when !string.IsNullOrEmpty(c.tracking_id):
-                                L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - wiadomość dodana do kampanii SMS {c.http_status_code} milafen://27/{corDZ.Id}");
+                            case 103 when !string.IsNullOrEmpty(raport.CreatedAt):
+                                L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - wiadomość dodana do kampanii SMS {raport.DeliveryReportType} milafen://27/{corDZ.Id}");
 
 
-                                DB.UaktualnijKorespondencjaDziennikWyslano(t, corDZ.Id, 2, c.tracking_id);
+                                DB.UaktualnijKorespondencjaDziennikWyslano(t, corDZ.Id, 2, raport.CreatedAt);
                                 break;
                             default:
                                 L?.Info($" [{lp_SMS}/{iloscRaportow}] SMS do {corDZ.Adresat.Kontakt} - nieznany błąd milafen://27/{corDZ.Id}");
@@ -503,7 +504,7 @@ namespace TorveTor
                         var text = Encoding.UTF8.GetString(encodedBytes);
 
                         // Wywołanie metody do wysyłania SMS w klasie TorveTorService
-                        (int? status, int? tracking_id) smsResult = await smsService.SendSmsAsync(BRAMKASMS_NUMER, corDz.Adresat.Telefonkomorkowy, text, corDz.Id);
+                        var smsResult = await smsService.SendSmsAsync(BRAMKASMS_NUMER, corDz.Adresat.Telefonkomorkowy, text, corDz.Id);
 
                         // Rozpocznij transakcję
                         using var t = DB.StartTransaction(false);
@@ -514,14 +515,14 @@ namespace TorveTor
 
 
                             // Sprawdzenie rezultatu wysyłki SMS
-                            if (smsResult.status == 100 && smsResult.tracking_id > 0)
+                            if (smsResult.status == 100 && smsResult.smsId > 0)
                             {
                                 // Aktualizowanie statusu w bazie danych, jeśli wysyłka się powiodła
 
                                 DB.UaktualnijKorespondencjaStatus(t, nor.Id, 2);
                                 L?.Info($" [{++lpSMS}/{iloscSmsDoWyslania}] SMS - wysyłanie milafen://27/{corDz.Id} do {corDz.Adresat.Kontakt}");
 
-                                DB.UaktualnijKorespondencjaDziennikPrzetworzono(t, corDz.Id, 4, smsResult.tracking_id.Value);
+                                DB.UaktualnijKorespondencjaDziennikPrzetworzono(t, corDz.Id, 4, smsResult.smsId.Value);
 
                             }
                             else

@@ -101,7 +101,7 @@ namespace TorveTor
             var response = await Http.PostAsync(Endpoint, new StringContent(requestXml, Encoding.UTF8, "text/xml"));
         }
 
-        public async Task<(int? res, int? smsId)> SendSmsAsync(string srcNumber, string dst, string message, int externalId)
+        public async Task<(int? status, int? smsId)> SendSmsAsync(string srcNumber, string dst, string message, int externalId)
         {
             // Message text is escaped by hand for all five XML special characters; the ampersand
             // is replaced first so the entities added later are not escaped again.
