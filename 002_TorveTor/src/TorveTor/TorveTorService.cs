@@ -142,9 +142,6 @@ namespace TorveTor
 
             if (fault != null)
             {
-                var faultMsg = fault.Descendants()
-                                    .FirstOrDefault(e => e.Name.LocalName == "Text")?.Value;
-
                 return (-2, -2);
             }
 
@@ -226,7 +223,7 @@ namespace TorveTor
             var ns = element.Name.Namespace;
             var idText = element.Element(ns + "id")?.Value;
             var smsIdText = element.Element(ns + "sms_id")?.Value;
-            var sms_external_idText = element.Element(ns + "sms_external_id")?.Value;
+            var smsExternalIdText = element.Element(ns + "sms_external_id")?.Value;
             var deliveryReportTypeText = element.Element(ns + "delivery_report_type")?.Value;
             var createdAtText = element.Element(ns + "created_at")?.Value;
 
@@ -234,7 +231,7 @@ namespace TorveTor
             (
                 int.TryParse(idText, out var id) ? id : -1,
                 int.TryParse(smsIdText, out var smsId) ? smsId : -1,
-                int.TryParse(sms_external_idText, out var extId) ? extId : -1,
+                int.TryParse(smsExternalIdText, out var extId) ? extId : -1,
                 int.TryParse(deliveryReportTypeText, out var reportType) ? reportType : -1,
                 createdAtText
             );
