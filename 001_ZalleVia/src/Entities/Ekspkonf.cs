@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.DataAnnotations; //MaxLength
 using System.ComponentModel.DataAnnotations.Schema;  //Table
 using System.Collections.Generic;
+using static ZalleVia.Consts;
 
 
 namespace ZalleVia.Entities
@@ -76,7 +77,7 @@ namespace ZalleVia.Entities
         [Column("WAZNOSC")]
         public double Waznosc { get; set; }
 
-        public override int TableId => 81;
+        public override int TableId => (int)Tables.Id.EKSPKONF;
 
         /// <summary>
         /// Without an ID parameter the query returns every row, including ones with USUNIETY set,

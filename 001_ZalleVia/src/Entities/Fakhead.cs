@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations; //MaxLength
 using System.ComponentModel.DataAnnotations.Schema;  //Table
+using static ZalleVia.Consts;
 
 namespace ZalleVia.Entities
 {
@@ -99,7 +100,7 @@ namespace ZalleVia.Entities
         [Column("IDKORYGOWANEJ")]
         public int Idkorygowanej { get; set; }
 
-        public override int TableId => 4;
+        public override int TableId => (int)Tables.Id.FAKHEAD;
 
         /// <summary>
         /// With an ID parameter the row is returned even if it is marked deleted; without one, only
@@ -167,7 +168,7 @@ ORDER BY ID
         /// Pozwala na znalezienie integracji dla pozycji, gdy FAKHEAD jest jedna tabelą w programie źródłowym odwzorowana w pozostałych programach jako WYDANIA, PRZYJECIA, PARAGONY, ZAMOWIENIA itp.
         /// </summary>
         [DynamicParam("Id", "IDLICZ")]
-        [StaticParam("IDTABELI", 4)]
+        [StaticParam("IDTABELI", (int)Tables.Id.FAKHEAD)]
         public Impeksp[] Impeksp { get; set; }
 
         /// <summary>

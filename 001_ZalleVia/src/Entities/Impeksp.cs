@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations; //MaxLength
 using System.ComponentModel.DataAnnotations.Schema;  //Table
+using static ZalleVia.Consts;
 
 namespace ZalleVia.Entities
 {
@@ -26,7 +27,7 @@ namespace ZalleVia.Entities
         [Column("ARC")]
         public int Arc { get; set; }
 
-        public override int TableId => 1000;
+        public override int TableId => (int)Tables.Id.IMPEKSP;
 
         /// <summary>
         /// The key column IDIMPEKSP is aliased to ID so it maps to the shared Id. ARC is coalesced

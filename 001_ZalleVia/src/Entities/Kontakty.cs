@@ -4,6 +4,7 @@ namespace ZalleVia.Entities
 	using System.Data.Common;
 	using System.ComponentModel.DataAnnotations.Schema;
 	using System.ComponentModel.DataAnnotations;
+	using static ZalleVia.Consts;
 
 	[Table("KONTAKTY")]
 	public class Kontakty : DbEntity
@@ -140,7 +141,7 @@ namespace ZalleVia.Entities
         /// <summary>
         /// This table number identifies the entity and must stay unique among entities.
         /// </summary>
-        public override int TableId => 24;
+        public override int TableId => (int)Tables.Id.KONTAKTY;
 
         /// <summary>
         /// Deleted rows are always excluded here, even when an ID is given. WHERE 1=1 lets each

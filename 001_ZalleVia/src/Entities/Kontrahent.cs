@@ -4,6 +4,7 @@ namespace ZalleVia.Entities
 	using System.Data.Common;
 	using System.ComponentModel.DataAnnotations.Schema;
 	using System.ComponentModel.DataAnnotations;
+	using static ZalleVia.Consts;
 
 	[Table("KONTRAHENT")]
 	public class Kontrahent : DbEntity
@@ -113,7 +114,7 @@ namespace ZalleVia.Entities
         /// This value must equal the IDTABELI constant on Impeksp below, or the lookup would fetch
         /// rows belonging to another table.
         /// </summary>
-        public override int TableId => 25;
+        public override int TableId => (int)Tables.Id.KONTRAHENT;
 
         /// <summary>
         /// A lookup by ID also returns deleted companies, so references such as Centrala or
@@ -206,7 +207,7 @@ ORDER BY ID
 		/// Rows are matched by this company's Id against IDLICZ, restricted to IDTABELI 25.
 		/// </summary>
 		[DynamicParam("Id", "IDLICZ")]
-		[StaticParam("IDTABELI", 25)]
+		[StaticParam("IDTABELI", (int)Tables.Id.KONTRAHENT)]
 		public Impeksp[] Impeksp { get; set; }
 		#endregion
 		/// <summary>

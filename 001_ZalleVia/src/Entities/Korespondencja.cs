@@ -85,7 +85,7 @@ public class Korespondencja : DbEntity
     /// Numeric table identifier for this entity; other code switches on these numbers, so it must
     /// stay unique across entities.
     /// </summary>
-    public override int TableId => 26;
+    public override int TableId => (int)Tables.Id.KORESPONDENCJA;
     /// <summary>
     /// Without an ID parameter only rows with USUNIETY = 0 are returned; with an ID the row is
     /// returned even when USUNIETY is set.

@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.Data.SqlClient;
+using static ZalleVia.Consts;
 
 namespace ZalleVia.Entities;
 
@@ -80,7 +81,7 @@ public class KorespondencjaDziennik : DbEntity
     /// <summary>
     /// Numeric table identifier; it must not collide with the values used by the other entities.
     /// </summary>
-    public override int TableId => 27;
+    public override int TableId => (int)Tables.Id.KORESPONDENCJADZIENNIK;
     /// <summary>
     /// USUNIETY = 0 is always applied here, even when ID is given, unlike the KORESPONDENCJA query.
     /// SMS_PRZYCHODZACE_POBRANE needs DATA_WYSLANIA_ODEBRANEGO_SMS to be passed as well; only rows

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data;
+using static ZalleVia.Consts;
 
 namespace ZalleVia.Entities
 {
@@ -121,7 +122,7 @@ namespace ZalleVia.Entities
 		[Column("FAKTKLUCZ")]
 		public int Faktklucz { get; set; }
 
-        public override int TableId => 42;
+        public override int TableId => (int)Tables.Id.TOWARY;
 
         /// <summary>
         /// Passing "Id" replaces the USUNIETY = 0 filter, so a lookup by Id also returns a deleted
@@ -233,7 +234,7 @@ WHERE 0 = 0
 		/// IDTABELI is fixed at 42, the same value as TableId, so only Impeksp rows that belong to
 		/// this table are linked through IDLICZ.
 		/// </summary>
-		[DynamicParam("Id","IDLICZ"), StaticParam("IDTABELI", 42)]
+		[DynamicParam("Id","IDLICZ"), StaticParam("IDTABELI", (int)Tables.Id.TOWARY)]
 		public Impeksp[] Impeksp { get; set; }
 		/// <summary>
 		/// Returns the external ids recorded for one target system and source version. It returns
@@ -292,7 +293,7 @@ WHERE 0 = 0
 		public DateTime Datamod { get; set; }
 		[Column("ILOSC")]
 		public decimal Ilosc { get; set; }
-        public override int TableId => 98;
+        public override int TableId => (int)Tables.Id.TOWARYPOWIAZANE;
         /// <summary>
         /// USUNIETY = 0 is applied even to a lookup by ID, so a deleted link is never returned.
         /// Results come in ID order, which gives the linked products a stable order.
@@ -350,7 +351,7 @@ ORDER BY ID
 		public DateTime Datamod { get; set; }
 		[Column("IDOPERATORAMOD")]
 		public int Idoperatoramod { get; set; }
-        public override int TableId => 86;
+        public override int TableId => (int)Tables.Id.WALUTY;
         /// <summary>
         /// Currencies have no deleted filter. Without ID every row is returned, archived ones (ARC)
         /// included.
@@ -449,7 +450,7 @@ WHERE 0=0
 		public decimal Cenawal { get; set; }
 		[Column("CENAWALDOK")]
 		public decimal Cenawaldok { get; set; }
-        public override int TableId => 51;
+        public override int TableId => (int)Tables.Id.ZAMDETAIL;
         /// <summary>
         /// Deleted, cancelled and archived lines are always excluded, as are lines with a positive
         /// IDWARIANTU (COALESCE counts null as -1). With neither Id nor IDHEAD, active lines from

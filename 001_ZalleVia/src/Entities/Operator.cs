@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using static ZalleVia.Consts;
 
 namespace ZalleVia.Entities;
 
@@ -53,7 +54,7 @@ public class Operator : DbEntity
     /// Numeric table identifier; it is also the IDTABELI value for which Poledodatkowe.Type()
     /// returns Operator.
     /// </summary>
-    public override int TableId => 33;
+    public override int TableId => (int)Tables.Id.OPERATOR;
     /// <summary>
     /// The table columns STANOWISKO and ODDZIAL are aliased to STANOWISKOSTR and ODDZIALSTR so that
     /// they map to the string properties. Without an ID every operator is returned.

@@ -64,7 +64,7 @@ public class Poledodatkowe : DbEntity
     /// <summary>
     /// Numeric table identifier for this entity.
     /// </summary>
-    public override int TableId => 35;
+    public override int TableId => (int)Consts.Tables.Id.POLADODATKOWE;
     /// <summary>
     /// IDS, LOKALIZACJE and TYPY are inlined after NumberList parses each item as a long, so any
     /// non-integer item throws FormatException. For example, "3, 7,,9" becomes "3,7,9". POLA is
@@ -144,18 +144,17 @@ $"ORDER BY ID  \r\n";
             case 4:     return typeof(Entities.Slownik);
             case 7:
                 {
-                    // For type 7 the referenced table comes from the IDTABELI property; these
-                    // numbers match the TableId values of the entities, such as 33 for Operator
-                    // and 41 for Slownik.
+                    // For type 7 the referenced table comes from the IDTABELI property, a table
+                    // number that matches the TableId of the entity.
                     switch(WlasciwoscInt(Consts.FieldValues.POLADODATKOWE.WLASCIWOSCI.KEYS.IDTABELI))
                     {
-                        case 25:    return typeof(Entities.Kontrahent);
-                        case 42:    return typeof(Entities.Towar);
-                        case 52:    return typeof(Entities.Zamhead);
-                        case 51:    return typeof(Entities.Zamdetail);
-                        case 33:    return typeof(Entities.Operator);
-                        case 86:    return typeof(Entities.Waluta);
-                        case 41:    return typeof(Entities.Slownik);
+                        case (int)Consts.Tables.Id.KONTRAHENT:    return typeof(Entities.Kontrahent);
+                        case (int)Consts.Tables.Id.TOWARY:        return typeof(Entities.Towar);
+                        case (int)Consts.Tables.Id.ZAMHEAD:       return typeof(Entities.Zamhead);
+                        case (int)Consts.Tables.Id.ZAMDETAIL:     return typeof(Entities.Zamdetail);
+                        case (int)Consts.Tables.Id.OPERATOR:      return typeof(Entities.Operator);
+                        case (int)Consts.Tables.Id.WALUTY:        return typeof(Entities.Waluta);
+                        case (int)Consts.Tables.Id.SLOWNIK:       return typeof(Entities.Slownik);
                         default:    return typeof(string);
                     }                 
                 }

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using static ZalleVia.Consts;
 
 namespace ZalleVia.Entities;
 
@@ -35,7 +36,7 @@ public class Slownik : DbEntity
     /// <summary>
     /// Numeric table identifier; Poledodatkowe.Type() also maps IDTABELI 41 to this entity.
     /// </summary>
-    public override int TableId => 41;
+    public override int TableId => (int)Tables.Id.SLOWNIK;
     /// <summary>
     /// There is no USUNIETY filter, so deleted entries are still returned, which lets references
     /// held by other entities resolve. Rows are ordered by NAZWA, not by ID.

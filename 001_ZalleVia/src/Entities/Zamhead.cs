@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
+using static ZalleVia.Consts;
 
 
 
@@ -172,8 +173,7 @@ namespace ZalleVia.Entities
         /// <summary>
         /// Numeric table identifier returned to the DbEntity base; it is fixed for this type.
         /// </summary>
-        public override int TableId
-        { get { return 0x34; } }
+        public override int TableId => (int)Tables.Id.ZAMHEAD;
 
         /// <summary>
         /// Builds the read query. When a parameter named "ID" is passed, the filter is by ID only,

@@ -2,6 +2,7 @@ using System.Data;
 using MilaFenConsole;
 using ZalleVia.Interfaces;
 using ZalleVia;
+using static ZalleVia.Consts;
 using ZalleVia.Entities;
 using System.Text;
 using System.Net.NetworkInformation;
@@ -200,7 +201,7 @@ namespace TorveTor
 
                             DB.DodajWiadomosc(t, 1, -1, corDZ.Idoperatora, $"Błąd podczas wysyłania wiadomości SMS z {cor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDZ.Adresat.Kontakt}",
                             $"Brak odpowiedzi od serwera lub brak SMS o wskazanym ID zewnętrznym {corDZ.Id} w usłudze\n Błąd HTTP: {raport.DeliveryReportType}",
-                            DateTime.Now, 0, -1, corDZ.Id, 27);
+                            DateTime.Now, 0, -1, corDZ.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
                         }
 
 
@@ -244,7 +245,7 @@ namespace TorveTor
                                 // Wiadomość wewnętrzna
                                 DB.DodajWiadomosc(t, 1, -1, corDZ.Idoperatora, $"Błąd podczas wysyłania wiadomości SMS z {cor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDZ.Adresat.Kontakt}",
                                 $"Nie udało się dostarczyć wiadomości SMS - sprawdź czy numer GSM jest poprawny",
-                                DateTime.Now, 0, -1, corDZ.Id, 27);
+                                DateTime.Now, 0, -1, corDZ.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
                                 break;
 
                             // Wiadomość oczekuje na wysłanie przez bramkę
@@ -268,7 +269,7 @@ namespace TorveTor
                                 // Wiadomość wewnętrzna
                                 DB.DodajWiadomosc(t, 1, -1, corDZ.Idoperatora, $"Błąd podczas wysyłania wiadomości SMS z {cor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDZ.Adresat.Kontakt}",
                                 $"Bramka SMS odrzuciła wiadomości SMS - sprawdź czy numer GSM jest poprawny",
-                                DateTime.Now, 0, -1, corDZ.Id, 27);
+                                DateTime.Now, 0, -1, corDZ.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
                                 break;
 
                             // Wiadomość w toku wysyłania / dostarczania przez bramkę
@@ -293,7 +294,7 @@ namespace TorveTor
                                 // Wiadomość wewnętrzna
                                 DB.DodajWiadomosc(t, 1, -1, corDZ.Idoperatora, $"Błąd podczas wysyłania wiadomości SMS z {cor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDZ.Adresat.Kontakt}",
                                 $"Bramka SMS odrzuciła wiadomość SMS - sprawdź czy numer GSM jest poprawny",
-                                DateTime.Now, 0, -1, corDZ.Id, 27);
+                                DateTime.Now, 0, -1, corDZ.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
                                 break;
 
                             // Wiadomość oczekująca na wysłanie przez bramkę
@@ -318,7 +319,7 @@ namespace TorveTor
                                 // Wiadomość wewnętrzna
                                 DB.DodajWiadomosc(t, 1, -1, corDZ.Idoperatora, $"Błąd podczas wysyłania wiadomości SMS z {cor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDZ.Adresat.Kontakt}",
                                 $"Nieznany błąd podczas wysyłania korespondencji - skontaktuj się z administratorem",
-                                DateTime.Now, 0, -1, corDZ.Id, 27);
+                                DateTime.Now, 0, -1, corDZ.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
                                 break;
                         }
 
@@ -394,7 +395,7 @@ namespace TorveTor
                                 message += $"Kliknij \"Pokaż element\" aby wyświetlić wiadomość SMS";
 
                                 DB.DodajWiadomosc(t, 1, -1, nor.Idoperatora, $"Nie udało się wysłać SMS {norDz.Nr} - przeterminowana",
-                                    message, DateTime.Now, 0, -1, norDz.Id, 27);
+                                    message, DateTime.Now, 0, -1, norDz.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
 
                                 CNT_WARNING_SEND_SMS++;
                                 // Komunikat na konsoli
@@ -482,7 +483,7 @@ namespace TorveTor
                             {
                                 // Wiadomość wewnętrzna na temat braku numeru GSM
                                 DB.DodajWiadomosc(tGsm, 1, -1, corDz.Idoperatora, $"Nie udało się wysłać SMS {corDz.Nr} - brak GSM", message,
-                                    DateTime.Now, 0, -1, corDz.Id, 27);
+                                    DateTime.Now, 0, -1, corDz.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
 
                                 // Oznaczanie jako przetworzonej
                                 DB.UaktualnijKorespondencjaDziennikPrzetworzono(tGsm, corDz.Id, 3, -1);
@@ -537,7 +538,7 @@ namespace TorveTor
 
                                 // Zdarzenie wewnętrzne
                                 DB.DodajWiadomosc(t, 1, -1, corDz.Idoperatora, $"Nie udało się wysłać wiadomości SMS z {nor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDz.Adresat.Kontakt}", $"Odpowiedź z bramki SMS inna niż oczekiwana",
-                                    DateTime.Now, 0, -1, corDz.Id, 27);
+                                    DateTime.Now, 0, -1, corDz.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
                             }
 
                             // Zatwierdzanie transakcji
@@ -756,7 +757,7 @@ namespace TorveTor
                                         continue;
                                     }
 
-                                    string nrKor = numeracja.PobierzNumer(26, t);
+                                    string nrKor = numeracja.PobierzNumer((int)Tables.Id.KORESPONDENCJA, t);
 
                                     // Dodanie wiadomości SMS do korespondencji na podstawie numeru telefonu, który odnaleźliśmy powyżej
                                     int korespondencjaId = DB.SP_DODAJKORESPONDENCJA(t, dataWyslania, idKontrahent, idWysylajacego,
@@ -765,7 +766,7 @@ namespace TorveTor
                                     // Aktualizujemy informację o tym jaki został _id wiadomości SMS odebranej z bramki po jej pobraniu
                                     DB.UaktualnijKorespondencjaDziennikExxid(t, korespondencjaId, Extensions.ToIntDef(id, 0));
 
-                                    wysylanieWiadomosciWewn(t, tematWiadomosciWewn, tresc, DOMYSLNY_OPERATOR_SMS, administratorzy, 26, korespondencjaId);
+                                    wysylanieWiadomosciWewn(t, tematWiadomosciWewn, tresc, DOMYSLNY_OPERATOR_SMS, administratorzy, (int)Tables.Id.KORESPONDENCJA, korespondencjaId);
 
                                     DB.L?.Info($" [{++iloscPobranychSMS}] milafen://26/" + korespondencjaId + $" - Wiadomość od {kontakt.Kontakt} ({kontakt.Kontrahent.Skrotnazwy})");
 
@@ -785,7 +786,7 @@ namespace TorveTor
                                     continue;
                                 }
 
-                                string nrKor2 = numeracja.PobierzNumer(26, t);
+                                string nrKor2 = numeracja.PobierzNumer((int)Tables.Id.KORESPONDENCJA, t);
 
                                 // Dodanie wiadomości SMS do korespondencji na podstawie numeru telefonu, który odnaleźliśmy powyżej
                                 int korespondencjaId2 = DB.SP_DODAJKORESPONDENCJA(t, dataWyslania, idKontrahent, idWysylajacego,
@@ -795,7 +796,7 @@ namespace TorveTor
                                 DB.UaktualnijKorespondencjaDziennikExxid(t, korespondencjaId2, Extensions.ToIntDef(id, 0));
 
                                 // Wysłanie wiadomości do osoby odpowiedzialnej za kontrahenta - menadżera
-                                wysylanieWiadomosciWewn(t, tematWiadomosciWewn, trescA, idOperator, administratorzy, 26, korespondencjaId2);
+                                wysylanieWiadomosciWewn(t, tematWiadomosciWewn, trescA, idOperator, administratorzy, (int)Tables.Id.KORESPONDENCJA, korespondencjaId2);
 
                                 DB.L?.Info($" [{++iloscPobranychSMS}] milafen://26/" + korespondencjaId2 + $" - Wiadomość od {kontakt.Kontakt} ({kontakt.Kontrahent.Skrotnazwy})");
                                 break;
@@ -913,9 +914,9 @@ namespace TorveTor
             }
 
             // Pozostawiamy ostatnie 9 cyfr numeru
-            if (number.Length >= 9)
+            if (number.Length >= C_NR_LENGTH)
             {
-                number = number.Substring(number.Length - 9, 9);
+                number = number.Substring(number.Length - C_NR_LENGTH, C_NR_LENGTH);
             }
             return number;
         }
