@@ -86,7 +86,7 @@ public static class Utils
 
         public static string Odmien(int aIle, string aWersja1, string aWersja234 = "", string aWersja5 = "", bool aDolacz = true)
         {
-            string wynik = Convert.ToString(aDolacz ? $"{aIle} " : "");
+            string wynik = aDolacz ? $"{aIle} " : "";
 
             // Each missing form falls back to the one before it, so passing only aWersja1 gives
             // the same word for every number.
@@ -599,7 +599,7 @@ public static class Utils
                     processLocal.StartInfo.CreateNoWindow = true;
                     // Standard input is redirected only when there is data to send; otherwise the
                     // child inherits it.
-                    processLocal.StartInfo.RedirectStandardInput = !string.IsNullOrEmpty(input) ? true : false;
+                    processLocal.StartInfo.RedirectStandardInput = !string.IsNullOrEmpty(input);
                     processLocal.StartInfo.RedirectStandardOutput = true;
                     processLocal.StartInfo.RedirectStandardError = true;
 

@@ -961,7 +961,7 @@ namespace ZalleVia.DB
         {
             // The single ID becomes the parameter named "ID", which the entity's SelectSQL must
             // use in its WHERE clause.
-            return GetDbEntity<T>(null, depth, ("ID"!, id));
+            return GetDbEntity<T>(null, depth, ("ID", id));
         }
 
         /// <summary>
@@ -973,7 +973,7 @@ namespace ZalleVia.DB
         /// <returns></returns>
         public T GetDbEntity<T>(IDbTransaction t, int id, int depth = 0) where T : DbEntity, new()
         {
-            return GetDbEntity<T>(t, depth, ("ID"!, id));
+            return GetDbEntity<T>(t, depth, ("ID", id));
         }
 
         /// <summary>
@@ -1271,7 +1271,7 @@ namespace ZalleVia.DB
                         // property.
                         if (pi.PropertyType == typeof(int))
                         {
-                            int i = ((int)(pi.GetValue(o))).As<int>();
+                            int i = (int)pi.GetValue(o);
 
                             if (i > 0)
                             {

@@ -181,7 +181,7 @@ namespace ZalleVia.Entities
         /// comes back. The constant "WHERE 0 = 0" lets the one conditional clause always start with
         /// AND.
         /// </summary>
-        public override string SelectSQL(params ValueTuple<string, object>[] p)
+        public override string SelectSQL(params (string parName, object value)[] p)
         {
             // Column order and names must stay matched to the mapped properties. Only the ID
             // branch takes a value, through the @ID placeholder; nothing from p is spliced into

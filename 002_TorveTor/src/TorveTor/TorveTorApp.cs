@@ -1176,7 +1176,7 @@ namespace TorveTor
                 // When no limit is configured, it is derived so that the pauses fit in 10 minutes:
                 // floor(600000 / pause). Example: a pause of 1500 ms gives 400 messages, and 500
                 // ms gives 1200.
-                LIMIT_WYSYLKI = Extensions.ToIntDef(Math.Floor((600000 / (decimal)PRZERWA_MIEDZY_WIADOMOSCIAMI)).ToString(), 0);
+                LIMIT_WYSYLKI = (int)Math.Floor(600000 / (decimal)PRZERWA_MIEDZY_WIADOMOSCIAMI);
             }
             // A configured limit must also fit the 10-minute budget. Example: with a 2000 ms pause
             // the maximum is 300, and 301 fails start-up. This check runs after the 500–5000 range
