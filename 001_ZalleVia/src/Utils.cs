@@ -94,19 +94,19 @@ public static class Utils
             aWersja5 = string.IsNullOrWhiteSpace(aWersja5) ? aWersja234 : aWersja5;
 
             // bez modulo (liczby ujemne)
-            int mod100 = Math.Abs(aIle);
+            int bezwzgledna = Math.Abs(aIle);
 
             // Only exactly 1 takes the singular; 21, 31 or 101 fall through to the plural of five,
             // as Polish grammar requires.
-            if (mod100 == 1)
+            if (bezwzgledna == 1)
             {
                 wynik = wynik + aWersja1;
             }
-            else if (mod100 % 10 == 2 || mod100 % 10 == 3 || mod100 % 10 == 4)
+            else if (bezwzgledna % 10 == 2 || bezwzgledna % 10 == 3 || bezwzgledna % 10 == 4)
             {
                 // Numbers ending in 12, 13 and 14 take the five form despite their last digit,
                 // e.g. 22 gives "dni" from aWersja234 but 12 gives aWersja5.
-                if ((mod100 % 100 != 12) && (mod100 % 100 != 13) && (mod100 % 100 != 14))
+                if ((bezwzgledna % 100 != 12) && (bezwzgledna % 100 != 13) && (bezwzgledna % 100 != 14))
                 {
                     wynik = wynik + aWersja234;
                 }

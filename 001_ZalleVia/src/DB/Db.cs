@@ -249,11 +249,11 @@ namespace ZalleVia.DB
         private DbDataReader GetDataReader(IDbCommand cmd, bool singleRow = false, bool schemaOnly = false)
         {
             // Passing zero for both flags leaves the default behaviour, which reads all rows.
-            var params1 = (singleRow ? CommandBehavior.SingleRow : 0)
+            var behavior = (singleRow ? CommandBehavior.SingleRow : 0)
                 | (schemaOnly ? CommandBehavior.SchemaOnly : 0);
             
             
-            return (DbDataReader)cmd.ExecuteReader(params1);
+            return (DbDataReader)cmd.ExecuteReader(behavior);
         }
 
         /// <summary>

@@ -65,31 +65,31 @@ namespace ZalleVia.Entities {
         /// </summary>
         public void Generate(Db db)
         {
-            var T = "\r\nusing System.ComponentModel.DataAnnotations;\r\nusing System.ComponentModel.DataAnnotations.Schema;\r\nnamespace ZalleVia.Entities\r\n{\r\n\r\n// !!! WARNING !!! This is auto-generated partial class file.\r\n// Don't edit it manually, any changes will be overridden!\r\n";
+            var source = "\r\nusing System.ComponentModel.DataAnnotations;\r\nusing System.ComponentModel.DataAnnotations.Schema;\r\nnamespace ZalleVia.Entities\r\n{\r\n\r\n// !!! WARNING !!! This is auto-generated partial class file.\r\n// Don't edit it manually, any changes will be overridden!\r\n";
 
             var schema = db.GetSQLSchema(SelectSQL());
 
             // The table name is taken from the first column's base table.
-            T += $"\r\n[Table(\"{schema[0].BaseTableName}\")]\r\npublic partial class {this.GetType().Name} : DbEntity\r\n{{\r\n";
+            source += $"\r\n[Table(\"{schema[0].BaseTableName}\")]\r\npublic partial class {this.GetType().Name} : DbEntity\r\n{{\r\n";
 
             foreach (var fi in schema)
                 if (!fi.ColumnName.Equals("ID", StringComparison.OrdinalIgnoreCase))
                 {
-                    T += "[Column(\"" + fi.ColumnName + "\")]\r\n";
+                    source += "[Column(\"" + fi.ColumnName + "\")]\r\n";
 
                     if (fi.DataType == typeof(string))
-                        T += $"[MaxLength({fi.ColumnSize})]\r\n";
+                        source += $"[MaxLength({fi.ColumnSize})]\r\n";
 
                     if (fi.IsKey)
-                        T += "[Key]\r\n";
+                        source += "[Key]\r\n";
 
-                    T += $"public {fi.DataType.PrimitiveTypeName()}{(fi.AllowDBNull ? "" : "")} {fi.ColumnName.Capitalize()} {{get; set;}}\r\n\r\n\r\n";
+                    source += $"public {fi.DataType.PrimitiveTypeName()}{(fi.AllowDBNull ? "" : "")} {fi.ColumnName.Capitalize()} {{get; set;}}\r\n\r\n\r\n";
                 }
 
             // The two braces close the class and the namespace.
-            T = T.Trim() + "}}";
+            source = source.Trim() + "}}";
 
-            File.WriteAllText(@"D:\Projekty\Go.NET\ZalleVia\Entities\" + this.GetType().Name + ".Auto.cs", T);
+            File.WriteAllText(@"D:\Projekty\Go.NET\ZalleVia\Entities\" + this.GetType().Name + ".Auto.cs", source);
         }
     }
 

@@ -365,7 +365,7 @@ namespace TorveTor
             int lpSMS = 0;
             int ileSMSWysylano = 0;
 
-            foreach (var nor in korespondencja)
+            foreach (var cor in korespondencja)
             {
                 // A message is expired once "now" passes its reference time plus
                 // CZAS_WAZNOSCI_SMS_MINUTY. The reference time is Wysylkatermin when it is set
@@ -373,38 +373,38 @@ namespace TorveTor
                 // no Wysylkatermin and a validity of 30, the message expires after 10:30. With a
                 // validity of 0, any message whose time has already passed expires immediately. &&
                 // binds tighter than ||, so each pair of conditions is one alternative.
-                if (nor.Wysylkatermin <= new DateTime(1900, 1, 1) && DateTime.Now > nor.Datawpisu.AddMinutes(CZAS_WAZNOSCI_SMS_MINUTY) ||
-                    nor.Wysylkatermin > new DateTime(1900, 1, 1) && DateTime.Now > nor.Wysylkatermin.AddMinutes(CZAS_WAZNOSCI_SMS_MINUTY))
+                if (cor.Wysylkatermin <= new DateTime(1900, 1, 1) && DateTime.Now > cor.Datawpisu.AddMinutes(CZAS_WAZNOSCI_SMS_MINUTY) ||
+                    cor.Wysylkatermin > new DateTime(1900, 1, 1) && DateTime.Now > cor.Wysylkatermin.AddMinutes(CZAS_WAZNOSCI_SMS_MINUTY))
                 {
                     using var t = DB.StartTransaction(false);
                     try
                     {
-                        DB.UaktualnijKorespondencjaStatus(t, nor.Id, 6);
+                        DB.UaktualnijKorespondencjaStatus(t, cor.Id, 6);
 
-                        foreach (var norDz in nor.KorespondencjaDziennik)
+                        foreach (var corDz in cor.KorespondencjaDziennik)
                         {
-                            if (norDz.Przetworzony == 1)
+                            if (corDz.Przetworzony == 1)
                             {
-                                var dt = nor.Wysylkatermin > new DateTime(1900, 1, 1) ? nor.Wysylkatermin : nor.Datawpisu;
+                                var dt = cor.Wysylkatermin > new DateTime(1900, 1, 1) ? cor.Wysylkatermin : cor.Datawpisu;
 
-                                string message = $"W czasie wysyłki wiadomości SMS milafen://27/{norDz.Id} wystąpił problem - wiadomość jest przeterminowana:\n";
+                                string message = $"W czasie wysyłki wiadomości SMS milafen://27/{corDz.Id} wystąpił problem - wiadomość jest przeterminowana:\n";
                                 message += $" - data zlecenia do wysyłki: {dt}\n";
                                 message += $" - data próby wysyłki: {DateTime.Now}\n";
                                 message += $" - czas ważności wiadomości: {CZAS_WAZNOSCI_SMS_MINUTY} min\n\n";
                                 message += $"Jeśli chcesz wydłużyć czas ważności wiadomości - wprowadź zmiany w konfiguracji SMS: milafen://parametry?szukaj=sms\n\n";
                                 message += $"Kliknij \"Pokaż element\" aby wyświetlić wiadomość SMS";
 
-                                DB.DodajWiadomosc(t, 1, -1, nor.Idoperatora, $"Nie udało się wysłać SMS {norDz.Nr} - przeterminowana",
-                                    message, DateTime.Now, 0, -1, norDz.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
+                                DB.DodajWiadomosc(t, 1, -1, cor.Idoperatora, $"Nie udało się wysłać SMS {corDz.Nr} - przeterminowana",
+                                    message, DateTime.Now, 0, -1, corDz.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
 
                                 CNT_WARNING_SEND_SMS++;
                                 // Komunikat na konsoli
-                                L?.Info($" [{++lpSMS}/{iloscSmsDoWyslania}] - Wiadomość jest przeterminowana milafen://27/{norDz.Id}");
+                                L?.Info($" [{++lpSMS}/{iloscSmsDoWyslania}] - Wiadomość jest przeterminowana milafen://27/{corDz.Id}");
                             }
                         }
 
                         // Oznaczenie korespondncji jako przeterminowanej
-                        DB.UaktualnijKorespondencjaDziennikPrzeterminowano(t, nor.Id);
+                        DB.UaktualnijKorespondencjaDziennikPrzeterminowano(t, cor.Id);
                         t.Commit();
                         // An expired header skips the send loop below. If the expiry transaction
                         // throws, it is rolled back, control falls through, and the same header's
@@ -418,7 +418,7 @@ namespace TorveTor
                     }
                 }
 
-                foreach (var corDz in nor.KorespondencjaDziennik)
+                foreach (var corDz in cor.KorespondencjaDziennik)
                 {
                     // The limit is checked before every entry, including ones that are then
                     // skipped, so reaching it ends the whole send phase, not just this header. The
@@ -446,7 +446,7 @@ namespace TorveTor
                         try
                         {
                             // SMS bez tekstu - zamykamy jako przetworzony
-                            DB.UaktualnijKorespondencjaStatus(t, nor.Id, 4);
+                            DB.UaktualnijKorespondencjaStatus(t, cor.Id, 4);
                             DB.UaktualnijKorespondencjaDziennikPrzetworzono(t, corDz.Id, 3, -1);
 
                             t.Commit();
@@ -520,7 +520,7 @@ namespace TorveTor
                             {
                                 // Aktualizowanie statusu w bazie danych, jeśli wysyłka się powiodła
 
-                                DB.UaktualnijKorespondencjaStatus(t, nor.Id, 2);
+                                DB.UaktualnijKorespondencjaStatus(t, cor.Id, 2);
                                 L?.Info($" [{++lpSMS}/{iloscSmsDoWyslania}] SMS - wysyłanie milafen://27/{corDz.Id} do {corDz.Adresat.Kontakt}");
 
                                 DB.UaktualnijKorespondencjaDziennikPrzetworzono(t, corDz.Id, 4, smsResult.smsId.Value);
@@ -537,7 +537,7 @@ namespace TorveTor
                                 DB.UaktualnijKorespondencjaDziennikPrzetworzono(t, corDz.Id, 3, -1);
 
                                 // Zdarzenie wewnętrzne
-                                DB.DodajWiadomosc(t, 1, -1, corDz.Idoperatora, $"Nie udało się wysłać wiadomości SMS z {nor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDz.Adresat.Kontakt}", $"Odpowiedź z bramki SMS inna niż oczekiwana",
+                                DB.DodajWiadomosc(t, 1, -1, corDz.Idoperatora, $"Nie udało się wysłać wiadomości SMS z {cor.Datawpisu:yyyy.MM.dd HH:mm:ss} do {corDz.Adresat.Kontakt}", $"Odpowiedź z bramki SMS inna niż oczekiwana",
                                     DateTime.Now, 0, -1, corDz.Id, (int)Tables.Id.KORESPONDENCJADZIENNIK);
                             }
 
