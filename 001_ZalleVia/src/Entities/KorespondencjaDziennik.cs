@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
-using Microsoft.Data.SqlClient;
 using static ZalleVia.Consts;
 
 namespace ZalleVia.Entities;
