@@ -8,7 +8,7 @@ using FirebirdSql.Data.FirebirdClient;
 namespace TorveTor.Tests;
 
 /// <summary>
-/// Zadania programu (JOBS.md P1–P6): zbudowany program uruchamiany jako proces na świeżej bazie, z
+/// Zadania programu: zbudowany program uruchamiany jako proces na świeżej bazie, z
 /// zastępczą bramką SMS; sprawdzane są baza, wyjście programu i to, co dostała bramka.
 /// Kontakty z Przebieg: 1 Adam (FIRMA A, opiekun Jan = operator 2), 2 Beata (FIRMA B bez opiekuna),
 /// 3 Cezary (bez numeru), 4 Dorota (zły numer), 5 Ewa (bez kontrahenta), 6 i 7 ten sam numer.
@@ -20,7 +20,7 @@ public class ProgramTests
     static string Temat(string nadawca, string godzina) => $"od {nadawca} z {DateTime.Now:dd.MM.yyyy} {godzina})";
 
     [Fact]
-    public void P1_start_czyta_konfiguracje_a_przerwe_spoza_zakresu_odrzuca()
+    public void Start_czyta_konfiguracje_a_przerwe_spoza_zakresu_odrzuca()
     {
         using var p = new Przebieg();
         var wyjscie = p.Program("-test");
@@ -56,7 +56,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void P2_test_loguje_sie_i_wylogowuje_a_zle_haslo_zglasza()
+    public void Test_loguje_sie_i_wylogowuje_a_zle_haslo_zglasza()
     {
         using var p = new Przebieg();
         var wyjscie = p.Program("-test");
@@ -100,7 +100,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void P3_raporty_doreczenia_oznaczaja_wyslane_a_nieznane_ostrzegaja()
+    public void Raporty_doreczenia_oznaczaja_wyslane_a_nieznane_ostrzegaja()
     {
         using var p = new Przebieg();
         int adam = p.Sms(p.Naglowek(DateTime.Now, archiwizuj: 1), 1, "Pierwsza");
@@ -123,7 +123,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void P4_wysyla_oczekujace_SMS_a_pozostale_zamyka_z_wiadomoscia()
+    public void Wysyla_oczekujace_SMS_a_pozostale_zamyka_z_wiadomoscia()
     {
         using var p = new Przebieg();
         int a = p.Naglowek(DateTime.Now);
@@ -172,7 +172,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void P5_odebrane_SMS_staja_sie_korespondencja_opiekuna_a_pozostale_powiadomieniem()
+    public void Odebrane_SMS_staja_sie_korespondencja_opiekuna_a_pozostale_powiadomieniem()
     {
         using var p = new Przebieg();
         File.WriteAllLines(p.Skrzynka, [
@@ -233,7 +233,7 @@ WHERE KD.IDTYPU = 1 ORDER BY KD.EXXID", out DataTable odebrane));
     }
 
     [Fact]
-    public void P6_zamkniecie_aktualizuje_statusy_sumuje_i_powiadamia_rejestr()
+    public void Zamkniecie_aktualizuje_statusy_sumuje_i_powiadamia_rejestr()
     {
         using var p = new Przebieg();
         int dostarczony = p.Naglowek(DateTime.Now, status: 2);
