@@ -229,12 +229,12 @@ ORDER BY ID
 			{
 				// An Idout that does not convert falls back to -1, and the next check drops it
 				// along with 0 and negatives.
-				var It = iis[i].Idout.ToIntDef(-1);
+				var outid = iis[i].Idout.ToIntDef(-1);
 
-				if (It <= 0)
+				if (outid <= 0)
 					continue;
 
-				lst.Add(It);
+				lst.Add(outid);
 			};
 
 			return lst.ToArray();
